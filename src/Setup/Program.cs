@@ -204,7 +204,7 @@ namespace Setup
                 arguments += string.Format(@" /l*v ""{0}""", logFile);
 
                 if (extraParameters.Length > 0)
-                    arguments += extraParameters;
+                    arguments += " " + extraParameters;
             }
 
             int result2 = RemovePreviousFeatures();

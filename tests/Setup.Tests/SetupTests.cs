@@ -48,6 +48,13 @@ public class SetupTests
     }
 
     [Fact]
+    public void PassesInstallerOptionsAfterTheLog()
+    {
+        var run = Start("", null, "/q", "-", "PROP=1", "A B=2");
+        Assert.Equal([.. run.Install, "PROP=1", "A B=2"], run.Output);
+    }
+
+    [Fact]
     public void UpgradesAnOlderVersionWhenConfirmed()
     {
         string older = ProductCode + " 2.1.0.1";
