@@ -96,4 +96,25 @@ public class SetupTests
         var run = Start("", null, "/raw", "-", "a", "b c");
         Assert.Equal(["a", "b c"], run.Output);
     }
+
+    [Fact]
+    public void ExtractsToTheGivenFolder()
+    {
+        string folder = Path.Combine(Directory.CreateTempSubdirectory().FullName, "setup");
+        Assert.Equal(0, Start("", null, "/xd", folder).ExitCode);
+        Assert.True(File.Exists(Path.Combine(folder, "setup.ini")) && File.Exists(Path.Combine(folder, "Setup.exe")));
+
+        Assert.Equal(1, Start("", null, "/xd").ExitCode);
+    }
+
+    [Fact]
+    public void ExtractsToATempFolderAndShowsIt()
+    {
+        var run = Start("", null, "/x");
+        Assert.Equal(0, run.ExitCode);
+        Assert.Equal("/n", run.Output[0]);
+        string folder = run.Output[1]["/root,".Length..];
+        Assert.StartsWith(run.Temp, folder);
+        Assert.True(File.Exists(Path.Combine(folder, "setup.ini")));
+    }
 }
