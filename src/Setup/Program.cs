@@ -207,7 +207,7 @@ namespace Setup
                     arguments += " " + extraParameters;
             }
 
-            int result2 = RemovePreviousFeatures();
+            int result2 = RemovePreviousFeatures(quiet);
             if (result2 != 0) return result2;
             return StartMsiExec(arguments);
         }
@@ -231,16 +231,16 @@ namespace Setup
 
         private static void CopyFiles(string sourceDirectory, string targetDirectory)
         {
-            File.Delete(targetDirectory);
+            if (File.Exists(targetDirectory)) File.Delete(targetDirectory);
             Directory.CreateDirectory(targetDirectory);
 
             foreach (string file in Directory.GetFiles(sourceDirectory))
             {
-                File.Copy(file, Path.Combine(targetDirectory, Path.GetFileName(file)));
+                File.Copy(file, Path.Combine(targetDirectory, Path.GetFileName(file)), true);
             }
         }
 
-        private static int RemovePreviousFeatures()
+        private static int RemovePreviousFeatures(bool quiet)
         {
             INSTALLSTATE vs2008Installed = MsiQueryFeatureState("{586DFD81-119F-4E56-B38A-B9EB736C9D5A}", "VisualStudio2008Package");
             INSTALLSTATE vs2010Installed = MsiQueryFeatureState("{586DFD81-119F-4E56-B38A-B9EB736C9D5A}", "VisualStudio2010Vsix");
@@ -260,7 +260,7 @@ namespace Setup
 
             if (featuresToRemove != "")
             {
-                if (
+                if (!quiet &&
                     MessageBox.Show(
                     "The Visual Studio Extension of PostSharp 2.0 must be uninstalled before PostSharp 2.1 can be installed. Do you want to uninstall it?",
                     "PostSharp 2.1 Setup Program",

@@ -34,6 +34,7 @@ public class SetupTests
             Process.Start("timeout", ["30", "xdotool", "search", "--sync", "--onlyvisible", "--name", "PostSharp 2.1 Setup Program"]).WaitForExit();
             Process.Start("xdotool", ["key", key]).WaitForExit();
         }
+        if (!process.WaitForExit(60_000)) process.Kill();
         process.WaitForExit();
         return new Run(process.ExitCode, output.Result.Split('\n', StringSplitOptions.RemoveEmptyEntries), temp);
     }
@@ -78,14 +79,15 @@ public class SetupTests
     [Fact]
     public void RemovesThePostSharp20ExtensionBeforeInstalling()
     {
-        var run = Start(PostSharp20 + " 2.0.9.3 VisualStudio2008Package VisualStudio2010Vsix", "Return", "/q");
+        // No prompt with /q, so a quiet install runs unattended.
+        var run = Start(PostSharp20 + " 2.0.9.3 VisualStudio2008Package VisualStudio2010Vsix", null, "/q");
         Assert.Equal(0, run.ExitCode);
         Assert.Equal(["/i", PostSharp20, "REMOVE=VisualStudio2008Package,VisualStudio2010Vsix", "/l*v", run.Log, "/qb", .. run.Install], run.Output);
 
-        run = Start(PostSharp20 + " 2.0.9.3 VisualStudio2010Vsix", "Return", "/q");
+        run = Start(PostSharp20 + " 2.0.9.3 VisualStudio2010Vsix", "Return");
         Assert.Equal("REMOVE=VisualStudio2010Vsix", run.Output[2]);
 
-        run = Start(PostSharp20 + " 2.0.9.3 VisualStudio2008Package", "Escape", "/q");
+        run = Start(PostSharp20 + " 2.0.9.3 VisualStudio2008Package", "Escape");
         Assert.Equal(1, run.ExitCode);
         Assert.Empty(run.Output);
     }
@@ -103,6 +105,7 @@ public class SetupTests
         string folder = Path.Combine(Directory.CreateTempSubdirectory().FullName, "setup");
         Assert.Equal(0, Start("", null, "/xd", folder).ExitCode);
         Assert.True(File.Exists(Path.Combine(folder, "setup.ini")) && File.Exists(Path.Combine(folder, "Setup.exe")));
+        Assert.Equal(0, Start("", null, "/xd", folder).ExitCode);
 
         Assert.Equal(1, Start("", null, "/xd").ExitCode);
     }
