@@ -97,12 +97,12 @@ namespace Setup
             StringBuilder extraParameters = new StringBuilder();
 
             bool quiet = false;
-            bool appsOnly = false;
+            bool passToMsiExec = false;
             bool raw = false;
             for (int i = 0; i < args.Length; i++)
             {
                 string arg = args[i];
-                if (appsOnly)
+                if (passToMsiExec)
                 {
                     if (extraParameters.Length > 0) extraParameters.Append(' ');
 
@@ -141,7 +141,7 @@ namespace Setup
                             return 0;
 
                         case "-":
-                            appsOnly = true;
+                            passToMsiExec = true;
                             break;
                     }
                 }
