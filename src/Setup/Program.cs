@@ -207,8 +207,8 @@ namespace Setup
                     arguments += " " + extraParameters;
             }
 
-            int result2 = RemovePreviousFeatures(quiet);
-            if (result2 != 0) return result2;
+            int removeExitCode = RemovePreviousFeatures(quiet);
+            if (removeExitCode != 0) return removeExitCode;
             return StartMsiExec(arguments);
         }
 
